@@ -5,7 +5,6 @@ using UnityEngine;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Pool;
 
 namespace MonsterParasite
 {

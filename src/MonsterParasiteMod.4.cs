@@ -659,7 +659,7 @@ public partial class MonsterParasiteMod : MelonMod
 
         _selfIncubating = false;
         _lastKnownVesselPos = GetPlayerCenter();
-        BeginPreBloomTelegraph(true);
+        BeginPreBloomTelegraph(true, null);
     }
 
     private bool IsVessel(byte id)

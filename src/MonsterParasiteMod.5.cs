@@ -94,7 +94,7 @@ namespace MonsterParasite
             List<VesselCandidate> list2 = list.OrderBy(_ => _rng.Next()).Take(num2).ToList();
             foreach (VesselCandidate item in list2)
             {
-                AddVessel(item.Id, item.Name, keepTracking: true, infectedBySelf: true);
+                AddVessel(item.Id, item.Name, alive: true, silent: true);
             }
 
             Notify("Outbreak!", "Infected " + list2.Count + " player(s).", NotificationType.Information, 2.5f, true);
@@ -137,7 +137,7 @@ namespace MonsterParasite
                 if (!IsVessel(smallID))
                 {
                     string usernameSafe = FusionBridge.GetUsernameSafe(item);
-                    AddVessel(smallID, usernameSafe, keepTracking: true, infectedBySelf: false);
+                    AddVessel(smallID, usernameSafe, alive: true, silent: false);
                 }
                 if (list == null)
                 {
@@ -233,13 +233,13 @@ namespace MonsterParasite
                 if (!FusionBridge.TryInspectVessel(vessel.Id, out valid, out health, out maxHealth, out pos))
                 {
                     Notify("Monster Parasite", vessel.Name + " left the lobby.", NotificationType.Warning, 2f, false);
-                    RemoveVessel(vessel, keepAuthorization: false);
+                    RemoveVessel(vessel, notifyCured: false);
                     continue;
                 }
                 // Host lifespan
                 if (_prefInfectionLifespan.Value > 0f && unscaledTime - vessel.InfectedAt >= _prefInfectionLifespan.Value)
                 {
-                    RemoveVessel(vessel, keepAuthorization: true);
+                    RemoveVessel(vessel, notifyCured: true);
                     continue;
                 }
                 // Skipping zero max health also guards the health / maxHealth ratio used below.
@@ -319,7 +319,7 @@ namespace MonsterParasite
                         int num6 = (_prefStages.Value ? Mathf.Max(1, vessel.Stage) : 1);
                         // Stages 1, 2 and 3 give the first number as 0.45, 0.65 or 0.85 and the
                         // count as 8, 16 or 24.
-                        SpawnSporeBurst(pos + Vector3.up * 0.9f, bloom: false, 0.45f + 0.2f * (float)(num6 - 1), 8 * num6, new Color(0.45f, 0.85f, 0.25f, 0.55f));
+                        SpawnSporeBurst(pos + Vector3.up * 0.9f, isBloom: false, 0.45f + 0.2f * (float)(num6 - 1), 8 * num6, new Color(0.45f, 0.85f, 0.25f, 0.55f));
                     }
                 }
                 else if (vessel.WasAlive && !_pendingBloom && !flag)
@@ -469,7 +469,7 @@ namespace MonsterParasite
                 }
                 else
                 {
-                    RemoveVessel(_bloomVessel, keepAuthorization: false);
+                    RemoveVessel(_bloomVessel, notifyCured: false);
                 }
             }
             _bloomVessel = null;
@@ -499,7 +499,7 @@ namespace MonsterParasite
             }
             else
             {
-                SpawnSporeBurst(bloomPos + Vector3.up * 0.9f, bloom: true, 1f, 36, null);
+                SpawnSporeBurst(bloomPos + Vector3.up * 0.9f, isBloom: true, 1f, 36, null);
                 if (_prefPlayBloomSound.Value)
                 {
                     AudioClip audioClip = PickRandom(_customBloom) ?? _builtinBloom;
@@ -561,7 +561,7 @@ namespace MonsterParasite
                 if (Player.LeftController.GetThumbStickAxis().sqrMagnitude > 0.25f)
                 {
                     _nextTrailTime = Time.unscaledTime + 0.4f;
-                    SpawnSporeBurst(GetPlayerFloorPosition() + Vector3.up * 0.15f, bloom: false, 0.35f, 6, null);
+                    SpawnSporeBurst(GetPlayerFloorPosition() + Vector3.up * 0.15f, isBloom: false, 0.35f, 6, null);
                 }
             }
             // Pounce / slam
@@ -697,7 +697,7 @@ namespace MonsterParasite
             _cooldownEndTime = Time.unscaledTime + _prefReinfectCooldown.Value;
             RestoreOgNicknameIfNeeded();
             Vector3 vector = GetPlayerCenter();
-            SpawnSporeBurst(vector, bloom: false, 1f, 36, null);
+            SpawnSporeBurst(vector, isBloom: false, 1f, 36, null);
             FusionBridge.BroadcastBloomFX(vector, string.Empty, false);
             if (returnToOgSpot && Player.RigManager != null)
             {
@@ -722,7 +722,7 @@ namespace MonsterParasite
                 int added = 0;
                 foreach (var kv in _pendingContagion)
                 {
-                    if (AddVessel(kv.Key, kv.Value, keepTracking: true, infectedBySelf: true))
+                    if (AddVessel(kv.Key, kv.Value, alive: true, silent: true))
                     {
                         added++;
                         _statContagions.Value++;
@@ -822,7 +822,7 @@ namespace MonsterParasite
                 }
             }
             Vector3 playerFloorPosition = GetPlayerFloorPosition();
-            SpawnSporeBurst(playerFloorPosition + Vector3.up * 0.9f, bloom: true, 1f, 36, null);
+            SpawnSporeBurst(playerFloorPosition + Vector3.up * 0.9f, isBloom: true, 1f, 36, null);
             if (_prefRevealScream.Value && _prefPlayBloomSound.Value)
             {
                 AudioClip audioClip = PickRandom(_customBloom) ?? _builtinBloom;

@@ -5,19 +5,13 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Bonelab;
-using Il2CppSLZ.Marrow.Audio;
-using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Warehouse;
 using LabFusion.Entities;
 using LabFusion.Network;
 using LabFusion.Player;
-using LabFusion.Representation;
-using LabFusion.Voice;
 using MelonLoader;
 using UnityEngine;
 using Il2CppInterop.Runtime;
-using Il2CppSLZ.Marrow.Zones;
 
 namespace MonsterParasite
 {
@@ -484,7 +478,7 @@ namespace MonsterParasite
             return string.IsNullOrWhiteSpace(t) ? "PARASITE" : t;
         }
 
-        private static string BuildNick(string og, string tag, NicknameMode mode)
+        internal static string BuildNick(string og, string tag, NicknameMode mode)
         {
             switch (mode)
             {

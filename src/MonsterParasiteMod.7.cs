@@ -5,7 +5,6 @@ using MelonLoader;
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using UnityEngine.ParticleSystemJobs;
 using Il2CppSLZ.Marrow.Warehouse;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

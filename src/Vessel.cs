@@ -2,8 +2,6 @@ using MelonLoader;
 using BoneLib;
 using UnityEngine;
 using LabFusion.Network;
-using LabFusion.Data;
-using Il2CppSLZ.VRMK;
 
 namespace MonsterParasite
 {
