@@ -41,6 +41,9 @@ namespace MonsterParasite.Example
         public Host(string gameDir)
         {
             UnityEngine.Object.ClearScene();
+            // Loading a world takes a while: what happened in the last one has settled.
+            Time.time += 10f;
+            Time.unscaledTime += 10f;
             Page.Root.RemoveAll();
             Hooking.OnLevelLoaded = null;
             Hooking.OnGrabObject = null;

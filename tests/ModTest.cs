@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Text;
 using MonsterParasite.Example;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +39,81 @@ namespace MonsterParasite.Tests
             Host = new Host(GameDir);
             Host.Start();
         }
+
+        protected void Triple(string button = "A")
+        {
+            for (int i = 0; i < 3; i++) Host.Press(button);
+        }
+
+        /// <summary>
+        /// Sets an avatar slot (the Regular parasite form unless named) to an avatar (Monster
+        /// unless named), then wears Human again.
+        /// </summary>
+        protected void SetForm(string slot = "OTHER PRESETS > PARASITE FORM", string avatar = "Example.Avatar.Monster")
+        {
+            Host.SetAvatar("me", avatar);
+            Host.Tap("Avatars (Per Preset) > " + slot + " > SET");
+            Host.SetAvatar("me", "Example.Avatar.Human");
+        }
+
+        /// <summary>
+        /// Opens the lobby with Bob 3 m away and plants the parasite in him by triple tap.
+        /// </summary>
+        protected void InfectBob()
+        {
+            Host.OpenLobby();
+            Host.Join("Bob", new Vector3(3f, 0f, 0f));
+            Triple();
+        }
+
+        /// <summary>
+        /// Infects Bob, lets him die and waits out the pre-bloom telegraph.
+        /// </summary>
+        protected void BloomFromBob()
+        {
+            InfectBob();
+            Host.SetHealth("Bob", 0f);
+            Host.Wait(2f);
+        }
+
+        /// <summary>
+        /// Writes a RIFF/WAVE file: format 1 (PCM) or 3 (float), the samples interleaved, an unknown
+        /// chunk before the data.
+        /// </summary>
+        protected static void WriteWav(string path, int format, int bits, int channels, int rate, float[] samples)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using BinaryWriter w = new BinaryWriter(File.Create(path));
+            int size = samples.Length * bits / 8;
+            w.Write(Encoding.ASCII.GetBytes("RIFF"));
+            w.Write(4 + 24 + 11 + 1 + 8 + size);
+            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16);
+            w.Write((short)format);
+            w.Write((short)channels);
+            w.Write(rate);
+            w.Write(rate * channels * bits / 8);
+            w.Write((short)(channels * bits / 8));
+            w.Write((short)bits);
+            // An odd-sized unknown chunk, padded to an even length.
+            w.Write(Encoding.ASCII.GetBytes("LIST"));
+            w.Write(3);
+            w.Write(new byte[] { 1, 2, 3, 0 });
+            w.Write(Encoding.ASCII.GetBytes("data"));
+            w.Write(size);
+            foreach (float f in samples)
+            {
+                if (format == 3) w.Write(f);
+                else if (bits == 8) w.Write((byte)(f * 127f + 128f));
+                else if (bits == 16) w.Write((short)(f * 32767f));
+                else if (bits == 24) { int v = (int)(f * 8388607f); w.Write((byte)v); w.Write((byte)(v >> 8)); w.Write((byte)(v >> 16)); }
+                else w.Write((int)(f * 2147483647f));
+            }
+        }
+
+        protected string SoundDir(string cue) => Path.Combine(GameDir, "UserData", "MonsterParasite", "Sounds", cue);
+
+        protected string Avatar => Host.Rig.AvatarCrate.Barcode.ID;
 
         protected string CfgPath => Path.Combine(GameDir, "UserData", "MelonPreferences.cfg");
 
