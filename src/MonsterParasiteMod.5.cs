@@ -694,7 +694,6 @@ namespace MonsterParasite
             _holdATimer = 0f;
             _heldRbs.Clear();
             _heldPlayers.Clear();
-            _cooldownEndTime = Time.unscaledTime + _prefReinfectCooldown.Value;
             RestoreOgNicknameIfNeeded();
             Vector3 vector = GetPlayerCenter();
             SpawnSporeBurst(vector, isBloom: false, 1f, 36, null);
@@ -744,6 +743,9 @@ namespace MonsterParasite
             {
                 TryInfectOne();
             }
+            // The cooldown starts only after the auto-infect above, which would otherwise always be
+            // refused as recharging.
+            _cooldownEndTime = Time.unscaledTime + _prefReinfectCooldown.Value;
             UpdateStatusLabel();
         }
 

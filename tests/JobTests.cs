@@ -173,6 +173,7 @@ namespace MonsterParasite.Tests
             Assert.Contains("[Net] send MonsterParasite.FX: B|3|0.08|0|1|builtin_bloom", log);
             Assert.Contains("[Popup] Information: PARASITE FORM (", log);
             Assert.True(Host.PropBody("Crate").velocity.x > 1f);
+            Host.Wait(0.5f);
             Assert.StartsWith("PARASITE: ", Host.Find("PARASITE:").ElementName);
             Assert.StartsWith("Blooms 1 |", Host.Find("Stats > Blooms").ElementName);
         }
@@ -223,9 +224,8 @@ namespace MonsterParasite.Tests
         [Fact]
         public void Job14_Contagion()
         {
-            Host.OpenLobby();
-            Host.Join("Ann", new Vector3(-2f, 0f, 0f));
             BloomFromBob();
+            Host.Join("Ann", new Vector3(-2f, 0f, 0f));
             Host.Grab("left", "Ann");
             Host.Wait(1.6f);
             Assert.Contains("[Popup] Success: CONTAGION SPREAD! | Infected Ann as next host!", Log);
