@@ -150,12 +150,12 @@ namespace MonsterParasite.Example
             {
                 bool first = i == 0;
                 if (b == "A" || b == "X") { c.AHeld = true; c.ADown = first; }
-                else if (b == "B" || b == "Y") { c.BHeld = true; c.BDown = first; }
+                else if (b == "B" || b == "Y") c.BDown = first;
                 else if (b == "LS" || b == "RS") c.StickDown = first;
                 else throw new ArgumentException("no button " + button);
                 Frame();
             }
-            c.AHeld = c.BHeld = false;
+            c.AHeld = false;
         }
 
         public void Stick(float x, float y) => Player.LeftController.ThumbStick = new Vector2(x, y);

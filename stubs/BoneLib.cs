@@ -70,14 +70,12 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
+        protected Element(string name)
         {
             ElementName = name;
-            ElementColor = color;
         }
 
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
 
         /// <summary>
         /// What a press does in game.
@@ -94,7 +92,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action _action;
 
-        public FunctionElement(string name, Color color, Action action) : base(name, color)
+        public FunctionElement(string name, Action action) : base(name)
         {
             _action = action;
         }
@@ -106,7 +104,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> _callback;
 
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
         {
             Value = value;
             _callback = callback;
@@ -129,7 +127,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<Enum> _callback;
 
-        public EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
+        public EnumElement(string name, Enum value, Action<Enum> callback) : base(name)
         {
             Value = value;
             _callback = callback;
@@ -148,70 +146,39 @@ namespace BoneLib.BoneMenu
     }
 
     /// <summary>
-    /// A number that steps up or down by its increment within min..max.
+    /// A whole or decimal number that steps up or down by its increment within min..max.
     /// </summary>
-    public abstract class NumberElement : Element
+    public class NumberElement : Element
     {
-        protected NumberElement(string name, Color color) : base(name, color)
+        private readonly float _increment, _min, _max;
+        private readonly Action<float> _changed;
+        private readonly string _format;
+
+        public NumberElement(string name, float value, float increment, float min, float max, Action<float> changed, string format) : base(name)
         {
+            Value = value;
+            _increment = increment;
+            _min = min;
+            _max = max;
+            _changed = changed;
+            _format = format;
         }
 
-        public abstract void Step(int direction);
+        public float Value { get; private set; }
+        public override string Shown => Value.ToString(_format, CultureInfo.InvariantCulture);
+
+        public void Step(int direction)
+        {
+            Value = (float)Math.Round(Math.Clamp(Value + direction * _increment, _min, _max), 4);
+            _changed?.Invoke(Value);
+        }
 
         public override void Press() => Step(1);
     }
 
-    public class IntElement : NumberElement
-    {
-        private readonly int _increment, _min, _max;
-        private readonly Action<int> _callback;
-
-        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
-        {
-            Value = value;
-            _increment = increment;
-            _min = min;
-            _max = max;
-            _callback = callback;
-        }
-
-        public int Value { get; private set; }
-        public override string Shown => Value.ToString(CultureInfo.InvariantCulture);
-
-        public override void Step(int direction)
-        {
-            Value = Math.Clamp(Value + direction * _increment, _min, _max);
-            _callback?.Invoke(Value);
-        }
-    }
-
-    public class FloatElement : NumberElement
-    {
-        private readonly float _increment, _min, _max;
-        private readonly Action<float> _callback;
-
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
-        {
-            Value = value;
-            _increment = increment;
-            _min = min;
-            _max = max;
-            _callback = callback;
-        }
-
-        public float Value { get; private set; }
-        public override string Shown => Value.ToString("0.###", CultureInfo.InvariantCulture);
-
-        public override void Step(int direction)
-        {
-            Value = (float)Math.Round(Math.Clamp(Value + direction * _increment, _min, _max), 4);
-            _callback?.Invoke(Value);
-        }
-    }
-
     public class PageLinkElement : Element
     {
-        public PageLinkElement(Page page) : base(page.Name, page.Color)
+        public PageLinkElement(Page page) : base(page.Name)
         {
             LinkedPage = page;
         }
@@ -225,16 +192,14 @@ namespace BoneLib.BoneMenu
 
     public class Page
     {
-        public Page(string name, Color color)
+        public Page(string name)
         {
             Name = name;
-            Color = color;
         }
 
-        public static Page Root { get; } = new Page("Root", Color.white);
+        public static Page Root { get; } = new Page("Root");
 
         public string Name { get; }
-        public Color Color { get; }
         public List<Element> Elements { get; } = new List<Element>();
 
         private T Add<T>(T element) where T : Element
@@ -245,23 +210,23 @@ namespace BoneLib.BoneMenu
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            Page page = new Page(name, color);
+            Page page = new Page(name);
             if (createLink) Add(new PageLinkElement(page));
             return page;
         }
 
         public void RemoveAll() => Elements.Clear();
 
-        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
 
-        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, color, startValue, callback));
+        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, startValue, callback));
 
-        public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback) => Add(new EnumElement(name, color, startValue, callback));
+        public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback) => Add(new EnumElement(name, startValue, callback));
 
-        public IntElement CreateInt(string name, Color color, int startValue, int increment, int minValue, int maxValue, Action<int> callback)
-            => Add(new IntElement(name, color, startValue, increment, minValue, maxValue, callback));
+        public NumberElement CreateInt(string name, Color color, int startValue, int increment, int minValue, int maxValue, Action<int> callback)
+            => Add(new NumberElement(name, startValue, increment, minValue, maxValue, v => callback?.Invoke((int)Math.Round(v)), "0"));
 
-        public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
-            => Add(new FloatElement(name, color, startValue, increment, minValue, maxValue, callback));
+        public NumberElement CreateFloat(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
+            => Add(new NumberElement(name, startValue, increment, minValue, maxValue, callback, "0.###"));
     }
 }

@@ -59,7 +59,7 @@ namespace Il2CppSLZ.Marrow
     public class BaseController
     {
         public Vector2 ThumbStick;
-        public bool AHeld, ADown, BHeld, BDown, StickDown;
+        public bool AHeld, ADown, BDown, StickDown;
 
         public Vector2 GetThumbStickAxis() => ThumbStick;
 
