@@ -57,11 +57,7 @@ namespace MonsterParasite.Tests
         public void Job04_EveryControlSavesAtOnce()
         {
             Host.Tap("Mod Enabled");
-            foreach (Element e in AllElements(Host.Find("Infection & Vessels")).Concat(AllElements(Host.Find("Audio & Sounds"))).Concat(AllElements(Host.Find("LabFusion Settings")))
-                .Concat(AllElements(Host.Find("Abilities & Physics"))).Concat(AllElements(Host.Find("The Thing (Mimic & Ambush)"))).Concat(AllElements(Host.Find("Cadaver Bloom")))
-                .Concat(AllElements(Host.Find("Paranoia & Symptoms"))).Concat(AllElements(Host.Find("Maneater (Self Mode)"))).Concat(AllElements(Host.Find("Cadaver Crowd Pressure")))
-                .Concat(AllElements(Host.Find("Visible To Everyone vs Extras"))).Concat(AllElements(Host.Find("Contagion Outbreak"))).Concat(AllElements(Host.Find("Avatars (Per Preset)")))
-                .Concat(new[] { "Mode", "Preset", "Style", "Self Incubation Timer", "Trigger Button", "Parasite Duration", "Return Normal Whenever", "Pre-Bloom Warning Delay", "Fade Heartbeat Warning" }.Select(Host.Find)))
+            foreach (Element e in AllElements(Page.Root.Elements.Single()))
             {
                 if (e is FunctionElement || e is PageLinkElement) continue;
                 string before = Cfg;
