@@ -577,11 +577,12 @@ namespace MonsterParasite
             });
             crowdPage.CreateFunction("Reset Pressure", Color.gray, (Action)delegate
             {
-                // The stage is reset along with the pressure, and any swapped nickname is put
-                // back, so nothing from the old stage stays visible.
+                // The stage is reset along with the pressure and handled as a drop to stage 0:
+                // the host look comes off and any swapped nickname is put back, so nothing from
+                // the old stage stays visible.
                 _pressure = 0f;
                 _pressureStage = 0;
-                RestoreOgNicknameIfNeeded();
+                OnPressureStage(0);
             });
             crowdPage.CreateFunction("BOOM Now", Color.red, (Action)delegate
             {

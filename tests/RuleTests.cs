@@ -205,6 +205,7 @@ namespace MonsterParasite.Tests
         public void CrowdPressure_CrowdFillsWarnsAndDecaysAlone()
         {
             Boot("ParasiteMode = \"SelfInfection\"", "Style = \"CadaverBloom\"", "Cadaver_PassiveBuildMinutes = 0", "Cadaver_PressureDecayPerMinute = 0.5", "Cadaver_Coughing = false");
+            SetForm("CADAVER BLOOM > HOST FORM", "Example.Avatar.BloatedHost");
             Host.OpenLobby();
             foreach (string name in new[] { "Bob", "Ann", "Cid", "Dan" }) Host.Join(name, new Vector3(2f, 0f, 0f));
             Host.Wait(10.5f);
@@ -218,8 +219,13 @@ namespace MonsterParasite.Tests
             Host.Tap("Cadaver Crowd Pressure > Add 25% Pressure");
             Host.Frame();
             Assert.Equal("Player [Coughing]", LocalPlayer.Nickname);
+            Host.Tap("Cadaver Crowd Pressure > Add 25% Pressure");
+            Host.Frame();
+            Assert.Equal("Player [Swollen]", LocalPlayer.Nickname);
+            Assert.Equal("Example.Avatar.BloatedHost", Avatar);
             Host.Tap("Cadaver Crowd Pressure > Reset Pressure");
             Assert.Equal("Player", FusionBridge.GetNickname());
+            Assert.Equal("Example.Avatar.Human", Avatar);
         }
 
         [Fact]
