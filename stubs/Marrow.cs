@@ -32,11 +32,20 @@ namespace Il2CppSLZ.Marrow
         public AvatarCrateReference AvatarCrate { get; private set; }
 
         /// <summary>
-        /// Moves the whole rig so that its feet, the rig's own position, stand at the position given.
+        /// Moves the whole rig so that its feet, the rig's own position, stand at the position given;
+        /// with zeroVelocity the rig's own bodies stop.
         /// </summary>
         public void Teleport(Vector3 position, bool zeroVelocity)
         {
             transform.position = position;
+            if (zeroVelocity && physicsRig != null)
+            {
+                foreach (Rigidbody rb in physicsRig.selfRbs)
+                {
+                    rb.velocity = Vector3.zero;
+                    rb.angularVelocity = Vector3.zero;
+                }
+            }
             Console.WriteLine("[Teleport] " + name + " to " + position);
         }
 

@@ -207,7 +207,7 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A body whose velocity forces change; the host moves it by that velocity each fixed step.
+    /// A body whose velocity forces change; the velocity is kept, not applied: nothing moves it.
     /// </summary>
     public class Rigidbody : Component
     {
