@@ -635,11 +635,12 @@ public partial class MonsterParasiteMod : MelonMod
         }
 
         // The incubating flag is cleared before TriggerSelfBloom. If that call returns early for
-        // the cooldown, incubation stays off and nothing here restarts the timer.
+        // the cooldown, a new incubation starts.
         if (_selfIncubationRemaining <= 0f)
         {
             _selfIncubating = false;
             TriggerSelfBloom();
+            if (!_isParasite && !_pendingBloom) StartSelfIncubationTimer();
         }
     }
 

@@ -71,13 +71,14 @@ namespace MonsterParasite
             ps.Play();
 
             // Random phase in roughly 0..2π.
-            _zones.Add(new BloomZone { Pos = pos, Radius = r, EndTime = Time.unscaledTime + Mathf.Max(5f, _prefZoneSeconds.Value * secondsScale), Phase = (float)_rng.NextDouble() * 6.28f, Go = go });
+            _zones.Add(new BloomZone { Pos = pos, Radius = r, EndTime = Time.unscaledTime + Mathf.Max(5f, _prefZoneSeconds.Value * secondsScale), Phase = (float)_rng.NextDouble() * 6.28f, Go = go, Mat = mat });
         }
 
         private void DestroyZone(BloomZone z)
         {
             if (z == null) return;
             if (z.Go != null) UnityEngine.Object.Destroy(z.Go);
+            if (z.Mat != null) UnityEngine.Object.Destroy(z.Mat);
             _zones.Remove(z);
         }
 

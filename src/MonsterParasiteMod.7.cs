@@ -435,6 +435,7 @@ namespace MonsterParasite
                 mat.mainTexture = _sporeTexture;
                 mat.color = Color.white;
                 renderer.material = mat;
+                UnityEngine.Object.Destroy(mat, 2.2f);
             }
             ps.Play();
             // 2.2 s covers the 0.35 s duration plus the 1.6 s maximum lifetime.
@@ -575,6 +576,7 @@ namespace MonsterParasite
             public float Radius;
             public float Phase;
             public GameObject Go;
+            public Material Mat;
         }
     }
 }
