@@ -43,19 +43,19 @@ namespace MonsterParasite
                     // Only candidates within about 25.8 degrees of head forward (dot above 0.9)
                     // qualify. It returns false when nobody is inside that cone.
                     float best = 0.9f;
-                    bool result = false;
+                    bool found = false;
                     foreach (VesselCandidate item in pool)
                     {
-                        Vector3 normalized = (item.Pos - Player.Head.position).normalized;
-                        float dot = Vector3.Dot(Player.Head.forward, normalized);
+                        Vector3 toCandidate = (item.Pos - Player.Head.position).normalized;
+                        float dot = Vector3.Dot(Player.Head.forward, toCandidate);
                         if (dot > best)
                         {
                             best = dot;
                             pick = item;
-                            result = true;
+                            found = true;
                         }
                     }
-                    return result;
+                    return found;
                 }
                 case TargetSelection.Random:
                 default:
@@ -71,9 +71,9 @@ namespace MonsterParasite
                 return;
             }
 
-            List<VesselCandidate> list = FusionBridge.GatherCandidates();
-            list.RemoveAll((VesselCandidate c) => c.Health <= 0f || IsVessel(c.Id));
-            if (list.Count == 0)
+            List<VesselCandidate> candidates = FusionBridge.GatherCandidates();
+            candidates.RemoveAll((VesselCandidate c) => c.Health <= 0f || IsVessel(c.Id));
+            if (candidates.Count == 0)
             {
                 Notify("Monster Parasite", "Nobody new to infect.", NotificationType.Warning, 2f, false);
                 return;
@@ -81,23 +81,23 @@ namespace MonsterParasite
 
             // The limit is at least 1 even when the preference is zero or negative. With a max of
             // 3 and 1 vessel tracked, 2 new players are picked.
-            int num = Math.Max(1, _prefMaxVessels.Value);
-            int num2 = Math.Max(0, num - _vessels.Count);
-            if (num2 == 0)
+            int cap = Math.Max(1, _prefMaxVessels.Value);
+            int free = Math.Max(0, cap - _vessels.Count);
+            if (free == 0)
             {
-                Notify("Monster Parasite", "Vessel limit reached (" + num + "). Raise Max Simultaneous Vessels.", NotificationType.Warning, 2.4f, false);
+                Notify("Monster Parasite", "Vessel limit reached (" + cap + "). Raise Max Simultaneous Vessels.", NotificationType.Warning, 2.4f, false);
                 return;
             }
 
             // Sorting by random keys shuffles the list, so the free slots go to random players
             // rather than the first ones gathered.
-            List<VesselCandidate> list2 = list.OrderBy(_ => _rng.Next()).Take(num2).ToList();
-            foreach (VesselCandidate item in list2)
+            List<VesselCandidate> picked = candidates.OrderBy(_ => _rng.Next()).Take(free).ToList();
+            foreach (VesselCandidate item in picked)
             {
                 AddVessel(item.Id, item.Name, alive: true, silent: true);
             }
 
-            Notify("Outbreak!", "Infected " + list2.Count + " player(s).", NotificationType.Information, 2.5f, true);
+            Notify("Outbreak!", "Infected " + picked.Count + " player(s).", NotificationType.Information, 2.5f, true);
         }
 
         // ------------------------------------------------------------
@@ -117,41 +117,41 @@ namespace MonsterParasite
                 return;
             }
 
-            List<int> list = null;
+            List<int> done = null;
             foreach (var kv in _normalGrabs)
             {
                 // Grab timestamps are compared against Time.time (scaled), so they must be
                 // recorded with Time.time as well.
-                if (Time.time - kv.Value.Item2 < _prefGrabInfectTime.Value)
+                if (Time.time - kv.Value.time < _prefGrabInfectTime.Value)
                 {
                     continue;
                 }
 
-                NetworkPlayer item = kv.Value.Item1;
-                if (item?.PlayerID == null)
+                NetworkPlayer target = kv.Value.target;
+                if (target?.PlayerID == null)
                 {
                     continue;
                 }
 
-                byte smallID = item.PlayerID.SmallID;
+                byte smallID = target.PlayerID.SmallID;
                 if (!IsVessel(smallID))
                 {
-                    string usernameSafe = FusionBridge.GetUsernameSafe(item);
-                    AddVessel(smallID, usernameSafe, alive: true, silent: false);
+                    string name = FusionBridge.GetUsernameSafe(target);
+                    AddVessel(smallID, name, alive: true, silent: false);
                 }
-                if (list == null)
+                if (done == null)
                 {
-                    list = new List<int>();
+                    done = new List<int>();
                 }
                 // Keys are collected and removed after the loop because removing them from the
                 // dictionary while enumerating would throw. Grabs on players who are already
                 // vessels are dropped too.
-                list.Add(kv.Key);
+                done.Add(kv.Key);
             }
 
-            if (list != null)
+            if (done != null)
             {
-                foreach (int key in list)
+                foreach (int key in done)
                 {
                     _normalGrabs.Remove(key);
                 }
@@ -187,8 +187,8 @@ namespace MonsterParasite
                 {
                     // Rounding up shows 0.2s remaining as "0:01", and the Max keeps negatives at
                     // zero. For example, 125 seconds displays as "2:05".
-                    int num = Mathf.Max(0, Mathf.CeilToInt(_selfIncubationRemaining));
-                    _statusElement.ElementName = "Self Burst In: " + (num / 60) + ":" + (num % 60).ToString("00");
+                    int secs = Mathf.Max(0, Mathf.CeilToInt(_selfIncubationRemaining));
+                    _statusElement.ElementName = "Self Burst In: " + (secs / 60) + ":" + (secs % 60).ToString("00");
                 }
                 else
                 {
@@ -198,15 +198,15 @@ namespace MonsterParasite
             else if (_vessels.Count == 1)
             {
                 Vessel vessel = _vessels[0];
-                float num2 = Vector3.Distance(GetPlayerCenter(), vessel.LastPos);
-                _statusElement.ElementName = "Vessel: " + vessel.Name + " [" + num2.ToString("0.0") + "m]";
+                float dist = Vector3.Distance(GetPlayerCenter(), vessel.LastPos);
+                _statusElement.ElementName = "Vessel: " + vessel.Name + " [" + dist.ToString("0.0") + "m]";
             }
             else if (_vessels.Count > 1)
             {
                 Vector3 me = GetPlayerCenter();
-                Vessel vessel2 = _vessels.OrderBy(x => (x.LastPos - me).sqrMagnitude).First();
-                float num3 = Vector3.Distance(me, vessel2.LastPos);
-                _statusElement.ElementName = _vessels.Count + " Vessels (nearest " + vessel2.Name + " " + num3.ToString("0.0") + "m)";
+                Vessel nearest = _vessels.OrderBy(x => (x.LastPos - me).sqrMagnitude).First();
+                float nearestDist = Vector3.Distance(me, nearest.LastPos);
+                _statusElement.ElementName = _vessels.Count + " Vessels (nearest " + nearest.Name + " " + nearestDist.ToString("0.0") + "m)";
             }
             else
             {
@@ -219,11 +219,11 @@ namespace MonsterParasite
             float unscaledTime = Time.unscaledTime;
             Vector3 me = GetPlayerCenter();
             // While the local player is dead, no vessel can start a bloom.
-            bool flag = Player.RigManager.health != null && Player.RigManager.health.curr_Health <= 0f;
-            float num = float.MaxValue;
-            for (int num2 = _vessels.Count - 1; num2 >= 0; num2--)
+            bool selfDead = Player.RigManager.health != null && Player.RigManager.health.curr_Health <= 0f;
+            float nearestDist = float.MaxValue;
+            for (int i = _vessels.Count - 1; i >= 0; i--)
             {
-                Vessel vessel = _vessels[num2];
+                Vessel vessel = _vessels[i];
                 bool valid;
                 float health;
                 float maxHealth;
@@ -254,28 +254,28 @@ namespace MonsterParasite
                     // Avatar lookups run at most once per second per vessel. An empty result keeps
                     // the last known barcode.
                     vessel.NextAvatarCheck = unscaledTime + 1f;
-                    string text = FusionBridge.TryGetAvatarBarcode(vessel.Id);
-                    if (!string.IsNullOrEmpty(text))
+                    string barcode = FusionBridge.TryGetAvatarBarcode(vessel.Id);
+                    if (!string.IsNullOrEmpty(barcode))
                     {
-                        vessel.AvatarBarcode = text;
+                        vessel.AvatarBarcode = barcode;
                     }
                 }
                 // Stage progression
                 if (_prefStages.Value)
                 {
-                    float num3 = unscaledTime - vessel.InfectedAt;
+                    float age = unscaledTime - vessel.InfectedAt;
                     // Stage 3 is tested first, so it wins if its threshold is set below stage 2.
                     // With 30s and 60s thresholds, a host infected 45s ago is stage 2.
                     // Notifications fire only when the stage changes.
-                    int num4 = ((num3 >= _prefStage3Seconds.Value) ? 3 : ((num3 >= _prefStage2Seconds.Value) ? 2 : 1));
-                    if (num4 != vessel.Stage)
+                    int stage = ((age >= _prefStage3Seconds.Value) ? 3 : ((age >= _prefStage2Seconds.Value) ? 2 : 1));
+                    if (stage != vessel.Stage)
                     {
-                        vessel.Stage = num4;
-                        if (num4 == 2)
+                        vessel.Stage = stage;
+                        if (stage == 2)
                         {
                             Notify("Infection Progressing", vessel.Name + " is showing symptoms...", NotificationType.Warning, 2f, true);
                         }
-                        else if (num4 == 3)
+                        else if (stage == 3)
                         {
                             Notify("Infection Critical", vessel.Name + " is about to turn!", NotificationType.Warning, 2f, true);
                         }
@@ -286,7 +286,7 @@ namespace MonsterParasite
                     vessel.Stage = 1;
                 }
                 // Force turn
-                if (_prefForceTurnSeconds.Value > 0f && health > 0f && !_pendingBloom && !flag && unscaledTime - vessel.InfectedAt >= _prefForceTurnSeconds.Value)
+                if (_prefForceTurnSeconds.Value > 0f && health > 0f && !_pendingBloom && !selfDead && unscaledTime - vessel.InfectedAt >= _prefForceTurnSeconds.Value)
                 {
                     _bloomVessel = vessel;
                     _bloomVesselId = vessel.Id;
@@ -296,10 +296,10 @@ namespace MonsterParasite
                     // !_pendingBloom checks and cannot overwrite the chosen bloom vessel.
                     BeginPreBloomTelegraph(isSelfBloom: false, vessel.Name, vessel.Name + " is turning! Blooming...");
                 }
-                float num5 = Vector3.Distance(me, pos);
-                if (health > 0f && num5 < num)
+                float dist = Vector3.Distance(me, pos);
+                if (health > 0f && dist < nearestDist)
                 {
-                    num = num5;
+                    nearestDist = dist;
                 }
                 if (health > 0f)
                 {
@@ -316,13 +316,13 @@ namespace MonsterParasite
                     {
                         // The aura repeats no faster than every 0.5s.
                         vessel.NextAuraTime = unscaledTime + Mathf.Max(0.5f, _prefAuraInterval.Value);
-                        int num6 = (_prefStages.Value ? Mathf.Max(1, vessel.Stage) : 1);
+                        int auraStage = (_prefStages.Value ? Mathf.Max(1, vessel.Stage) : 1);
                         // Stages 1, 2 and 3 give the first number as 0.45, 0.65 or 0.85 and the
                         // count as 8, 16 or 24.
-                        SpawnSporeBurst(pos + Vector3.up * 0.9f, isBloom: false, 0.45f + 0.2f * (float)(num6 - 1), 8 * num6, new Color(0.45f, 0.85f, 0.25f, 0.55f));
+                        SpawnSporeBurst(pos + Vector3.up * 0.9f, isBloom: false, 0.45f + 0.2f * (auraStage - 1), 8 * auraStage, new Color(0.45f, 0.85f, 0.25f, 0.55f));
                     }
                 }
-                else if (vessel.WasAlive && !_pendingBloom && !flag)
+                else if (vessel.WasAlive && !_pendingBloom && !selfDead)
                 {
                     vessel.DeadTimer += Time.unscaledDeltaTime;
                     if (vessel.DeadTimer >= 0.25f)
@@ -339,15 +339,15 @@ namespace MonsterParasite
             // Proximity heartbeat
             if (_prefProximityHeartbeat.Value && _prefPlayHeartbeatSound.Value && !_pendingBloom)
             {
-                // The range is never below 4m. When no vessel is alive, the nearest distance stays
+                // The range is never below 4m. When no vessel is alive, the nearestDist distance stays
                 // at float.MaxValue and no beat plays.
-                float num7 = Mathf.Max(4f, _prefProximityRange.Value);
-                if (num <= num7 && unscaledTime >= _nextProxBeatTime)
+                float range = Mathf.Max(4f, _prefProximityRange.Value);
+                if (nearestDist <= range && unscaledTime >= _nextProxBeatTime)
                 {
                     PlayPrivateAudio(PickRandom(_customHeartbeat) ?? _builtinHeartbeat, 0.35f);
                     // The interval scales from 0.38s at zero distance to 1.6s at the range edge.
                     // With a 10m range and a vessel 5m away, t is 0.5 and the interval is 0.99s.
-                    _nextProxBeatTime = unscaledTime + Mathf.Lerp(0.38f, 1.6f, Mathf.Clamp01(num / num7));
+                    _nextProxBeatTime = unscaledTime + Mathf.Lerp(0.38f, 1.6f, Mathf.Clamp01(nearestDist / range));
                 }
             }
         }
@@ -387,14 +387,14 @@ namespace MonsterParasite
             // The position is captured before the teleport below, so returning puts the player
             // back where they stood before the bloom, not at the vessel.
             _savedOgPosition = GetPlayerFloorPosition();
-            bool flag = EnsureNormalKnown();
+            bool normalKnown = EnsureNormalKnown();
             // With no known normal avatar, no barcode is saved and EndParasiteForm skips restoring
             // one.
-            _savedOgAvatarBarcode = (flag ? GetNormalBarcode() : null);
-            bool flag2 = !isSelfBloom && _prefTeleportToVessel.Value;
-            _shouldReturnToOgPos = flag2 && _prefReturnToOgSpot.Value;
+            _savedOgAvatarBarcode = (normalKnown ? GetNormalBarcode() : null);
+            bool teleport = !isSelfBloom && _prefTeleportToVessel.Value;
+            _shouldReturnToOgPos = teleport && _prefReturnToOgSpot.Value;
             Vector3 bloomPos;
-            if (!flag2)
+            if (!teleport)
             {
                 bloomPos = _savedOgPosition;
             }
@@ -406,7 +406,7 @@ namespace MonsterParasite
             // The nickname is restored before a new one is saved, so _savedOgNickname holds the
             // real name and not a name left over from an earlier form.
             RestoreOgNicknameIfNeeded();
-            bool prefDisguiseStart = _prefDisguiseStart.Value;
+            bool startDisguised = _prefDisguiseStart.Value;
             _mimicAvatarBarcode = null;
             _mimicName = null;
             if (!isSelfBloom && _bloomVessel != null)
@@ -415,9 +415,9 @@ namespace MonsterParasite
                 _mimicAvatarBarcode = _bloomVessel.AvatarBarcode;
                 _mimicName = _bloomVessel.Name;
             }
-            if (prefDisguiseStart)
+            if (startDisguised)
             {
-                if (flag && _prefMimicAvatar.Value && !string.IsNullOrEmpty(_mimicAvatarBarcode))
+                if (normalKnown && _prefMimicAvatar.Value && !string.IsNullOrEmpty(_mimicAvatarBarcode))
                 {
                     SwapAvatarSafe(_mimicAvatarBarcode);
                 }
@@ -430,7 +430,7 @@ namespace MonsterParasite
             else
             {
                 string formAvatar = GetFormAvatar();
-                if (flag && !string.IsNullOrEmpty(formAvatar))
+                if (normalKnown && !string.IsNullOrEmpty(formAvatar))
                 {
                     SwapAvatarSafe(formAvatar);
                 }
@@ -440,7 +440,7 @@ namespace MonsterParasite
                     _changedNickname = true;
                 }
             }
-            _isDisguised = prefDisguiseStart;
+            _isDisguised = startDisguised;
             _disguiseStartTime = Time.unscaledTime;
             _isParasite = true;
             _sentFadeWarning = false;
@@ -492,7 +492,7 @@ namespace MonsterParasite
                 // player was not teleported there.
                 SpawnBloomZone(isSelfBloom ? bloomPos : FindSafeFloorNear(_lastKnownVesselPos), 1f, 1f);
             }
-            if (prefDisguiseStart)
+            if (startDisguised)
             {
                 Notify("DISGUISED", "You look like " + ((!string.IsNullOrEmpty(_mimicName)) ? _mimicName : "yourself") + ". 3x tap to reveal.", NotificationType.Information, 2.8f, false);
                 UpdateStatusLabel();
@@ -576,12 +576,12 @@ namespace MonsterParasite
             // Contagion on grabbed players
             if (_prefContagionOnGrab.Value && _heldPlayers.Count > 0)
             {
-                foreach (var kv in _heldPlayers.Values)
+                foreach (var held in _heldPlayers.Values)
                 {
-                    NetworkPlayer np = kv.Item1;
+                    NetworkPlayer np = held.player;
                     // Hold times use Time.time, matching the scaled timestamps stored with held
                     // players. Each player is queued only once.
-                    if (np?.PlayerID != null && Time.time - kv.Item2 >= _prefContagionHoldTime.Value)
+                    if (np?.PlayerID != null && Time.time - held.time >= _prefContagionHoldTime.Value)
                     {
                         byte id = np.PlayerID.SmallID;
                         if (!_pendingContagion.ContainsKey(id))
@@ -695,9 +695,9 @@ namespace MonsterParasite
             _heldRbs.Clear();
             _heldPlayers.Clear();
             RestoreOgNicknameIfNeeded();
-            Vector3 vector = GetPlayerCenter();
-            SpawnSporeBurst(vector, isBloom: false, 1f, 36, null);
-            FusionBridge.BroadcastBloomFX(vector, string.Empty, false);
+            Vector3 center = GetPlayerCenter();
+            SpawnSporeBurst(center, isBloom: false, 1f, 36, null);
+            FusionBridge.BroadcastBloomFX(center, string.Empty, false);
             if (returnToOgSpot && Player.RigManager != null)
             {
                 Player.RigManager.Teleport(_savedOgPosition, true);
@@ -809,12 +809,12 @@ namespace MonsterParasite
             {
                 if (_prefSwapFusionName.Value)
                 {
-                    string text = FusionBridge.SaveAndSetParasiteNickname(GetFormTag(), _prefNameMode.Value);
+                    string ogNickname = FusionBridge.SaveAndSetParasiteNickname(GetFormTag(), _prefNameMode.Value);
                     // If the disguise already changed the nickname, the saved original is kept.
                     // The returned value would otherwise be the mimic name.
                     if (!_changedNickname)
                     {
-                        _savedOgNickname = text;
+                        _savedOgNickname = ogNickname;
                         _changedNickname = true;
                     }
                 }
@@ -860,20 +860,19 @@ namespace MonsterParasite
             Vector3 me = GetPlayerCenter();
             // The radius is never below 1m and is compared squared, avoiding a square root per
             // candidate.
-            float num = Mathf.Max(1f, _prefSporeInfectRadius.Value);
-            float num2 = num * num;
+            float radius = Mathf.Max(1f, _prefSporeInfectRadius.Value);
+            float radiusSq = radius * radius;
             HashSet<byte> inRange = new HashSet<byte>();
-            List<VesselCandidate> list = FusionBridge.GatherCandidates();
-            foreach (VesselCandidate item in list)
+            foreach (VesselCandidate item in FusionBridge.GatherCandidates())
             {
-                if (item.Health <= 0f || _pendingContagion.ContainsKey(item.Id) || (item.Pos - me).sqrMagnitude > num2)
+                if (item.Health <= 0f || _pendingContagion.ContainsKey(item.Id) || (item.Pos - me).sqrMagnitude > radiusSq)
                 {
                     continue;
                 }
                 inRange.Add(item.Id);
-                _sporeExposure.TryGetValue(item.Id, out var value);
-                value += 0.4f;
-                if (value >= _prefSporeExposure.Value)
+                _sporeExposure.TryGetValue(item.Id, out var exposure);
+                exposure += 0.4f;
+                if (exposure >= _prefSporeExposure.Value)
                 {
                     // A promoted player leaves the exposure map, and later scans skip it through
                     // _pendingContagion.
@@ -883,7 +882,7 @@ namespace MonsterParasite
                 }
                 else
                 {
-                    _sporeExposure[item.Id] = value;
+                    _sporeExposure[item.Id] = exposure;
                 }
             }
 
@@ -891,9 +890,9 @@ namespace MonsterParasite
             {
                 // Anyone outside the radius loses all exposure. The key list is copied first
                 // because removing entries while enumerating would throw.
-                foreach (byte item2 in _sporeExposure.Keys.Where(id => !inRange.Contains(id)).ToList())
+                foreach (byte id in _sporeExposure.Keys.Where(id => !inRange.Contains(id)).ToList())
                 {
-                    _sporeExposure.Remove(item2);
+                    _sporeExposure.Remove(id);
                 }
             }
         }

@@ -352,12 +352,11 @@ namespace MonsterParasite
 
         private void AddSlotPage(Page parent, AvatarSlot slot, Color color, string pageName)
         {
-            AvatarSlot s = slot;
             Page p = parent.CreatePage(pageName, color);
-            _slotElements[s] = p.CreateFunction(SlotLabel(s), color, () => WearSlot(s));
-            p.CreateFunction("SET " + pageName + " = my current avatar", Color.green, () => UseCurrentAvatarFor(s));
-            p.CreateFunction("CLEAR " + pageName, Color.gray, () => { ClearSlot(s); Notify("Cleared", pageName, NotificationType.Information, 1.5f, false); });
-            if (s != AvatarSlot.Before)
+            _slotElements[slot] = p.CreateFunction(SlotLabel(slot), color, () => WearSlot(slot));
+            p.CreateFunction("SET " + pageName + " = my current avatar", Color.green, () => UseCurrentAvatarFor(slot));
+            p.CreateFunction("CLEAR " + pageName, Color.gray, () => { ClearSlot(slot); Notify("Cleared", pageName, NotificationType.Information, 1.5f, false); });
+            if (slot != AvatarSlot.Before)
                 p.CreateFunction("Switch back to normal avatar", Color.white, WearBefore);
         }
 
@@ -366,7 +365,7 @@ namespace MonsterParasite
             // Old menu elements are discarded because the rebuild creates new ones that
             // UpdateSlotElement must target.
             _slotElements.Clear();
-            Page av = _rootPage.CreatePage("Avatars (Per Preset)", new Color(0.9f, 0.8f, 0.3f));
+            Page avatarsPage = _rootPage.CreatePage("Avatars (Per Preset)", new Color(0.9f, 0.8f, 0.3f));
             string route;
             switch (_prefStyle.Value)
             {
@@ -375,25 +374,25 @@ namespace MonsterParasite
                 default: route = "Preset form (or PARASITE FORM)"; break;
             }
             // A no-op button used as a label.
-            av.CreateFunction("Now using: " + route, Color.white, () => { });
-            av.CreateFloat("Self Phase Start Delay (s)", Color.yellow, _prefPhaseStartDelay.Value, 5f, 0f, 120f,
+            avatarsPage.CreateFunction("Now using: " + route, Color.white, () => { });
+            avatarsPage.CreateFloat("Self Phase Start Delay (s)", Color.yellow, _prefPhaseStartDelay.Value, 5f, 0f, 120f,
                 (float val) => { _prefPhaseStartDelay.Value = val; MelonPreferences.Save(); });
-            AddSlotPage(av, AvatarSlot.Before, Color.white, "NORMAL AVATAR");
+            AddSlotPage(avatarsPage, AvatarSlot.Before, Color.white, "NORMAL AVATAR");
 
-            Page mv = av.CreatePage("MANEATER", new Color(0.9f, 0.6f, 0.3f));
-            AddSlotPage(mv, AvatarSlot.ManeaterBaby, new Color(0.9f, 0.7f, 0.4f), "BABY FORM");
-            AddSlotPage(mv, AvatarSlot.ManeaterAdult, new Color(0.9f, 0.5f, 0.3f), "MONSTER FORM");
+            Page maneaterPage = avatarsPage.CreatePage("MANEATER", new Color(0.9f, 0.6f, 0.3f));
+            AddSlotPage(maneaterPage, AvatarSlot.ManeaterBaby, new Color(0.9f, 0.7f, 0.4f), "BABY FORM");
+            AddSlotPage(maneaterPage, AvatarSlot.ManeaterAdult, new Color(0.9f, 0.5f, 0.3f), "MONSTER FORM");
 
-            Page cv = av.CreatePage("CADAVER BLOOM", new Color(0.6f, 0.85f, 0.3f));
-            AddSlotPage(cv, AvatarSlot.CadaverHost, new Color(0.75f, 0.8f, 0.4f), "HOST FORM");
-            AddSlotPage(cv, AvatarSlot.CadaverBloom, new Color(0.6f, 0.85f, 0.3f), "BLOOM FORM");
+            Page cadaverPage = avatarsPage.CreatePage("CADAVER BLOOM", new Color(0.6f, 0.85f, 0.3f));
+            AddSlotPage(cadaverPage, AvatarSlot.CadaverHost, new Color(0.75f, 0.8f, 0.4f), "HOST FORM");
+            AddSlotPage(cadaverPage, AvatarSlot.CadaverBloom, new Color(0.6f, 0.85f, 0.3f), "BLOOM FORM");
 
-            Page mj = av.CreatePage("OTHER PRESETS", new Color(1f, 0.55f, 0.55f));
-            AddSlotPage(mj, AvatarSlot.Regular, new Color(1f, 0.55f, 0.55f), "PARASITE FORM");
-            AddSlotPage(mj, AvatarSlot.ThingForm, new Color(0.6f, 0.9f, 0.9f), "THING FORM");
-            AddSlotPage(mj, AvatarSlot.GentleForm, Color.white, "GENTLE FORM");
-            AddSlotPage(mj, AvatarSlot.ClassicForm, Color.white, "CLASSIC FORM");
-            AddSlotPage(mj, AvatarSlot.NightmareForm, Color.red, "NIGHTMARE FORM");
+            Page otherPage = avatarsPage.CreatePage("OTHER PRESETS", new Color(1f, 0.55f, 0.55f));
+            AddSlotPage(otherPage, AvatarSlot.Regular, new Color(1f, 0.55f, 0.55f), "PARASITE FORM");
+            AddSlotPage(otherPage, AvatarSlot.ThingForm, new Color(0.6f, 0.9f, 0.9f), "THING FORM");
+            AddSlotPage(otherPage, AvatarSlot.GentleForm, Color.white, "GENTLE FORM");
+            AddSlotPage(otherPage, AvatarSlot.ClassicForm, Color.white, "CLASSIC FORM");
+            AddSlotPage(otherPage, AvatarSlot.NightmareForm, Color.red, "NIGHTMARE FORM");
         }
         private string GetNormalBarcode() { return GetSlotBarcode(AvatarSlot.Before); }
 
@@ -683,26 +682,26 @@ namespace MonsterParasite
                 // The gap between cries shrinks from 9 s at upset 0 to 2.2 s at upset 1, then gets
                 // ×0.8–1.2 jitter. At upset 0.5 the base is 5.6 s, so the next cry lands 4.48–6.72
                 // s later.
-                float g = Mathf.Lerp(9f, 2.2f, _babyUpset);
-                _nextCryTime = now + g * (0.8f + 0.4f * (float)_rng.NextDouble());
+                float gap = Mathf.Lerp(9f, 2.2f, _babyUpset);
+                _nextCryTime = now + gap * (0.8f + 0.4f * (float)_rng.NextDouble());
             }
 
             float since = now - _babyStartTime;
-            bool cond;
+            bool canGrow;
             switch (_prefManeaterTrigger.Value)
             {
-                case ManeaterTrigger.WhenUpset: cond = _babyUpset >= 0.75f; break;
-                case ManeaterTrigger.WhenAlone: cond = alone; break;
-                default: cond = true; break;
+                case ManeaterTrigger.WhenUpset: canGrow = _babyUpset >= 0.75f; break;
+                case ManeaterTrigger.WhenAlone: canGrow = alone; break;
+                default: canGrow = true; break;
             }
             // Chance per second of growing up. The preference is a percent per minute, so it is
             // divided by 60 and scaled by 0.01. It rises linearly with minutes spent in the phase
             // and up to 4x at full upset. For example, 30 with ramp 0 and upset 0 gives 0.005 per
             // second; at upset 1 it gives 0.02.
-            float pMin = (_prefAdultChancePerMin.Value / 60f) * 0.01f * (1f + _prefAdultRamp.Value * (since / 60f)) * (1f + 3f * _babyUpset);
+            float chancePerSec = (_prefAdultChancePerMin.Value / 60f) * 0.01f * (1f + _prefAdultRamp.Value * (since / 60f)) * (1f + 3f * _babyUpset);
             // Multiplied by dt so the odds per second hold at any frame rate. The return keeps the
             // max-seconds check below from growing up a second time in the same tick.
-            if (cond && _rng.NextDouble() < (double)(pMin * dt)) { BabyGrowsUp(); return; }
+            if (canGrow && _rng.NextDouble() < chancePerSec * dt) { BabyGrowsUp(); return; }
             // A max of 0 or less turns the hard time cap off, leaving growth to chance alone.
             if (_prefBabyMaxSeconds.Value > 0f && since >= _prefBabyMaxSeconds.Value) BabyGrowsUp();
         }

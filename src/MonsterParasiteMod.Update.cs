@@ -187,13 +187,12 @@ public partial class MonsterParasiteMod : MelonMod
         // for.
         foreach (var v in _vessels.ToArray())
         {
-            var capturedV = v;
             _vesselPage.CreateFunction(
-                "Cure " + capturedV.Name,
+                "Cure " + v.Name,
                 Color.red,
                 () =>
                 {
-                    RemoveVessel(capturedV, true);
+                    RemoveVessel(v, true);
                     UpdateStatusLabel();
                 });
         }
@@ -297,9 +296,9 @@ public partial class MonsterParasiteMod : MelonMod
         if (_heldPlayers.TryGetValue(handId, out var pgrab))
         {
             _heldPlayers.Remove(handId);
-            if (pgrab.Item1?.HasRig == true && pgrab.Item1.RigRefs?.RigManager != null)
+            if (pgrab.player?.HasRig == true && pgrab.player.RigRefs?.RigManager != null)
             {
-                Transform pelvis = pgrab.Item1.RigRefs.RigManager.physicsRig?.m_pelvis;
+                Transform pelvis = pgrab.player.RigRefs.RigManager.physicsRig?.m_pelvis;
                 Rigidbody prb = pelvis != null ? pelvis.GetComponent<Rigidbody>() : null;
                 if (prb != null && !prb.isKinematic)
                 {
@@ -361,9 +360,9 @@ public partial class MonsterParasiteMod : MelonMod
                 RestoreOgNicknameIfNeeded();
                 if (!string.IsNullOrEmpty(_savedOgAvatarBarcode))
                 {
-                    string barcod = _savedOgAvatarBarcode;
+                    string barcode = _savedOgAvatarBarcode;
                     _savedOgAvatarBarcode = null;
-                    SwapAvatarSafe(barcod);
+                    SwapAvatarSafe(barcode);
                 }
 
                 if (_prefMode.Value == ParasiteMode.SelfInfection)
