@@ -391,7 +391,7 @@ namespace MonsterParasite
 
             GameObject go = new GameObject("MonsterParasite_SporeBurst");
             go.transform.position = position;
-            Color tint = tintOverride ?? (isBloom ? new Color(TripleTapWindow, 0.08f, 0.08f, 0.8f) : new Color(0.28f, 0.18f, 0.22f, TripleTapWindow));
+            Color tint = tintOverride ?? (isBloom ? new Color(0.65f, 0.08f, 0.08f, 0.8f) : new Color(0.28f, 0.18f, 0.22f, 0.65f));
 
             ParticleSystem ps = go.AddComponent<ParticleSystem>();
             var main = ps.main;
@@ -536,11 +536,11 @@ namespace MonsterParasite
 
         private readonly Dictionary<byte, float> _sporeExposure = new Dictionary<byte, float>();
         private readonly Dictionary<byte, float> _zoneExposure = new Dictionary<byte, float>();
-        private readonly List<MonsterParasiteMod.BloomZone> _zones = new List<BloomZone>();
+        private readonly List<BloomZone> _zones = new List<BloomZone>();
         private readonly Dictionary<byte, string> _pendingContagion = new Dictionary<byte, string>();
 
         // ------------------------------------------------------------
-        // Cadaverous Bloom
+        // Grabs, pounce, slam and roar
         // ------------------------------------------------------------
         private readonly Dictionary<int, (LabFusion.Entities.NetworkPlayer target, float time)> _normalGrabs = new Dictionary<int, (LabFusion.Entities.NetworkPlayer, float)>();
         private float _lastPounceTime = -10f;

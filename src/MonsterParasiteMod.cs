@@ -283,7 +283,7 @@ namespace MonsterParasite
         private AudioClip _builtinCry;
         private AudioClip _builtinCough;
 
-        // --- LITERAL SPORE PARTICLE SUBSTRATE ---
+        // --- SPORE TEXTURE ---
         private static Texture2D _sporeTexture;
 
         /// <summary>
