@@ -339,7 +339,7 @@ namespace MonsterParasite
             // Proximity heartbeat
             if (_prefProximityHeartbeat.Value && _prefPlayHeartbeatSound.Value && !_pendingBloom)
             {
-                // The range is never below 4m. When no vessel is alive, the nearestDist distance stays
+                // The range is never below 4m. When no vessel is alive, the nearest distance stays
                 // at float.MaxValue and no beat plays.
                 float range = Mathf.Max(4f, _prefProximityRange.Value);
                 if (nearestDist <= range && unscaledTime >= _nextProxBeatTime)
